@@ -161,8 +161,8 @@ void welrelor_ble_write(int request_id, const char *device_id, const char *servi
     struct trainer *trainer = characteristic_of(device_id, service, characteristic, &error);
     if (trainer != NULL && !trainer->writable)
     {
-        trainer = NULL;
-        error = "characteristic not writable";
+        on_result(request_id, "characteristic not writable");
+        return;
     }
     if (trainer != NULL && trainer->subscribed)
     {
