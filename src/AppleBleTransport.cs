@@ -32,8 +32,8 @@ namespace Welrelor.Indoor.Platform.Apple
         private static readonly ResultCallback resultCallback = OnResult;
 
         [DllImport(Lib)] private static extern void welrelor_ble_init(
-            StateCallback s, DiscoveredCallback d, ConnectedCallback c,
-            DisconnectedCallback x, ValueCallback v, ResultCallback r);
+            StateCallback state, DiscoveredCallback discovered, ConnectedCallback connected,
+            DisconnectedCallback disconnected, ValueCallback value, ResultCallback result);
         [DllImport(Lib)] private static extern void welrelor_ble_scan_start(string servicesCsv);
         [DllImport(Lib)] private static extern void welrelor_ble_scan_stop();
         [DllImport(Lib)] private static extern void welrelor_ble_connect(string deviceId);

@@ -47,15 +47,15 @@ static struct trainer *find_trainer(const char *id)
     return NULL;
 }
 
-void welrelor_ble_init(state_callback s, discovered_callback d, connected_callback c,
-                       disconnected_callback x, value_callback v, result_callback r)
+void welrelor_ble_init(state_callback state, discovered_callback discovered, connected_callback connected,
+                       disconnected_callback disconnected, value_callback value, result_callback result)
 {
-    on_state = s;
-    on_discovered = d;
-    on_connected = c;
-    on_disconnected = x;
-    on_value = v;
-    on_result = r;
+    on_state = state;
+    on_discovered = discovered;
+    on_connected = connected;
+    on_disconnected = disconnected;
+    on_value = value;
+    on_result = result;
     for (size_t i = 0; i < TRAINER_COUNT; i++)
     {
         trainers[i].connected = trainers[i].subscribed = 0;
